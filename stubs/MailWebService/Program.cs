@@ -7,12 +7,11 @@ using System.Net;
 using System.Net.Mail;
 using System.Security;
 using System.Text;
-using System.Threading;
 using System.Xml;
 
 namespace MailWebService
 {
-    public static class Program
+    static class Program
     {
         private const string Namespace = "http://tempuri.org/";
 
@@ -23,38 +22,15 @@ namespace MailWebService
         static void Main(string[] args)
         {
             string url = ConfigurationManager.AppSettings["QUARAVIOMailService"];
-            Start(url, args.Length > 0 ? args[0] : "MailDrop");
-            Console.WriteLine("Listening on " + url);
-            Thread.Sleep(Timeout.Infinite);
-        }
-
-        /// <summary>
-        /// Listens on the url's host and port and answers each call on a background thread until
-        /// the returned listener is stopped.
-        /// </summary>
-        public static HttpListener Start(string url, string mailDrop)
-        {
-            string folder = Directory.CreateDirectory(mailDrop).FullName;
+            string mailDrop = Directory.CreateDirectory(args.Length > 0 ? args[0] : "MailDrop").FullName;
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(new Uri(url).GetLeftPart(UriPartial.Authority) + "/");
             listener.Start();
-            new Thread(() =>
+            Console.WriteLine("Listening on " + url);
+            while (true)
             {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = listener.GetContext();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    Answer(context, folder);
-                }
-            }) { IsBackground = true }.Start();
-            return listener;
+                Answer(listener.GetContext(), mailDrop);
+            }
         }
 
         /// <summary>

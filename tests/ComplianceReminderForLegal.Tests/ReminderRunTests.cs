@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 using Xunit;
@@ -20,7 +18,6 @@ namespace ComplianceReminderForLegal.Tests
     {
         private const string FixedCc = "j.doe@corp.example,legal.office@corp.example,legal.desk@freight.example,legal@corp.example,Legal.compliance@corp.example";
         private static readonly string bin = Path.GetDirectoryName(new Uri(typeof(ReminderRunTests).Assembly.CodeBase).LocalPath);
-        private static readonly string exe = Path.Combine(bin, "ComplianceReminderForLegal.exe");
         private static readonly string yesterday = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd");
         private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly SqliteConnection db;
@@ -202,13 +199,14 @@ namespace ComplianceReminderForLegal.Tests
         /// </summary>
         private string[] Run(bool serviceUp = true)
         {
-            string url = ConfigurationManager.OpenExeConfiguration(exe).AppSettings.Settings["QUARAVIOMailService"].Value;
-            HttpListener service = serviceUp ? MailWebService.Program.Start(url, Path.Combine(dir, "MailDrop")) : null;
+            Process service = serviceUp ? Mono("MailWebService.exe", "MailDrop") : null;
             try
             {
-                ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\"") { WorkingDirectory = dir, UseShellExecute = false };
-                start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                using (Process program = Process.Start(start))
+                if (service != null)
+                {
+                    Assert.StartsWith("Listening", service.StandardOutput.ReadLine());
+                }
+                using (Process program = Mono("ComplianceReminderForLegal.exe", ""))
                 {
                     program.WaitForExit();
                     Assert.Equal(0, program.ExitCode);
@@ -218,11 +216,25 @@ namespace ComplianceReminderForLegal.Tests
             {
                 if (service != null)
                 {
-                    service.Close();
+                    service.Kill();
+                    service.WaitForExit();
+                    service.Dispose();
                 }
             }
             string log = Path.Combine(dir, "Log.txt");
             return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        private Process Mono(string exe, string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, exe) + "\" " + arguments)
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
         }
 
         private class Mail

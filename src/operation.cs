@@ -129,6 +129,7 @@ public class operation
         }
         cmd = new OracleCommand(sqin, this.con);
         cmd.ExecuteNonQuery();
+        cmd.Dispose();
     }
 
     public void sqedit(string sqin)
@@ -139,6 +140,7 @@ public class operation
         }
         cmd = new OracleCommand(sqin, this.con);
         cmd.ExecuteNonQuery();
+        cmd.Dispose();
     }
 
     public double sqeditNumRow(string sqin)
@@ -152,6 +154,7 @@ public class operation
         // ExecuteNonQuery returns an int count of affected rows, which is widened to double for
         // the caller.
         NumRow = cmd.ExecuteNonQuery();
+        cmd.Dispose();
         return NumRow;
     }
 
@@ -163,6 +166,7 @@ public class operation
         }
         cmd = new OracleCommand(sqin, this.con);
         cmd.ExecuteNonQuery();
+        cmd.Dispose();
     }
 
     public void closecon()
@@ -263,9 +267,8 @@ public class operation
         }
 
         cmd = new OracleCommand(sqin, con);
-        // ExecuteScalar returns null when the query yields no rows, so ToString throws here. A
-        // DBNull value instead comes back as an empty string.
-        string res = cmd.ExecuteScalar().ToString();
+        // A query that yields no rows, or a DBNull value, comes back as an empty string.
+        string res = System.Convert.ToString(cmd.ExecuteScalar());
         cmd.Dispose();
         return res;
     }

@@ -194,7 +194,8 @@ namespace ComplianceReminderForLegal
             }
             catch (Exception ex)
             {
-
+                // A query or mail build that fails ends the run, so the error is logged.
+                File.AppendAllText(filePath, "Error In Compliance Reminder :" + ex.Message + " \n");
             }
             finally
             {
@@ -264,7 +265,8 @@ namespace ComplianceReminderForLegal
                         dsReminder.Clear();
 
                         // Quotes in the codes are doubled so a value with an apostrophe stays
-                        // inside its SQL literal. An item counts as pending when system-sourced
+                        // inside its SQL literal. Only division '1' items match, as the branches
+                        // are division '1' ones. An item counts as pending when system-sourced
                         // rows have a schedule STATUS that is null or PENDING; for other rows the
                         // answer table's STATUS is used when an answer row exists, otherwise the
                         // schedule's. The comparison is case-insensitive because of UPPER.
@@ -280,6 +282,7 @@ namespace ComplianceReminderForLegal
                             THEN NVL(CAS.STATUS,'PENDING') ELSE NVL(CAMA.STATUS,'PENDING') END)='PENDING'
                             AND REGION_CODE='" + ds.Tables[0].Rows[i]["REGION_CODE"].ToString().Replace("'", "''") + @"' 
                             AND CONTROLLING_CODE='" + ds.Tables[0].Rows[i]["CONTROLLING_CODE"].ToString().Replace("'", "''") + @"' 
+                            AND CAS.DIVISION_CODE='1'
                             ORDER BY CAS.DIVISION_CODE, CAS.REGION_CODE, CAS.CONTROLLING_CODE,CAS.BRANCH_CODE";
 
                         // Each branch's query result replaces the previous DataSet.
@@ -375,12 +378,13 @@ namespace ComplianceReminderForLegal
             }
             catch (Exception ex)
             {
-
+                // A query or mail build that fails ends the run, so the error is logged.
+                File.AppendAllText(filePath, "Error In Compliance Reminder :" + ex.Message + " \n");
             }
             finally
             {
-                // The connection is closed in finally. Exceptions are swallowed by the empty
-                // catch, so the job exits normally even after a database error.
+                // The connection is closed in finally. The catch logs an exception, so the job
+                // exits normally even after a database error.
                 ds = null;
                 opr.closecon();
             }
@@ -514,7 +518,8 @@ namespace ComplianceReminderForLegal
             }
             catch (Exception ex)
             {
-
+                // A query or mail build that fails ends the run, so the error is logged.
+                File.AppendAllText(filePath, "Error In Compliance Reminder :" + ex.Message + " \n");
             }
             finally
             {

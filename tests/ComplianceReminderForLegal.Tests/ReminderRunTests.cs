@@ -73,6 +73,7 @@ namespace ComplianceReminderForLegal.Tests
             Item("R1", "C1", "Unanswered", status: "pending");
             Item("R1", "C1", "Due today", dueDate: DateTime.Today.ToString("yyyy-MM-dd"));
             Item("R1", "C1", "Other nature", nature: "Statutory Audit");
+            Item("R1", "C1", "Other division", division: 2);
 
             Run();
 
@@ -132,7 +133,7 @@ namespace ComplianceReminderForLegal.Tests
         }
 
         [Fact]
-        public void LogsSentOtherStatusAndThrownSends()
+        public void LogsSentOtherStatusThrownSendsAndDatabaseErrors()
         {
             Branch("R1", "C1", "legal.c1@corp.example");
             Branch("R1", "C2", "not an address");
@@ -142,12 +143,16 @@ namespace ComplianceReminderForLegal.Tests
             string[] sent = Run();
             File.Delete(Path.Combine(dir, "Log.txt"));
             string[] down = Run(serviceUp: false);
+            File.Delete(Path.Combine(dir, "Log.txt"));
+            new SqliteCommand("DROP TABLE COMPL_ACTIVITY_SCHEDULE_ANS", db).ExecuteNonQuery();
+            string[] broken = Run();
 
             Assert.Equal("---------Comliance MailShooter Executing To legal.c1@corp.example--------- Reminder SEND succesfully ", sent[0]);
             Assert.Matches("^---------Comliance MailShooter Executing To not an address--------- Reminder FAIL :.+ $", sent[1]);
             Assert.Equal(2, down.Length);
             Assert.StartsWith("---------Comliance MailShooter Executing To legal.c1@corp.example--------- Error To Sending Reminder To legal.c1@corp.example is :", down[0]);
             Assert.StartsWith("---------Comliance MailShooter Executing To not an address--------- Error To Sending Reminder To not an address is :", down[1]);
+            Assert.Matches("^Error In Compliance Reminder :[^-]*COMPL_ACTIVITY_SCHEDULE_ANS $", string.Join("\n", broken));
         }
 
         /// <summary>
@@ -168,11 +173,11 @@ namespace ComplianceReminderForLegal.Tests
         }
 
         /// <summary>
-        /// A division 1 item due yesterday at branch B{id}; returns its COMPLETE_ID.
+        /// An item due yesterday at branch B{id}, of division 1 unless given; returns its COMPLETE_ID.
         /// </summary>
-        private int Item(string region, string controlling, string desc, string dueDate = null, string dataSource = "USER", string status = null, string nature = "Legal and Regulatory Compliance", string remarks = "remark")
+        private int Item(string region, string controlling, string desc, string dueDate = null, string dataSource = "USER", string status = null, string nature = "Legal and Regulatory Compliance", string remarks = "remark", int division = 1)
         {
-            Insert("COMPL_ACTIVITY_SCHEDULE", nextId, 1, region, controlling, "B" + nextId, nature, desc, dueDate ?? yesterday, remarks, dataSource, status);
+            Insert("COMPL_ACTIVITY_SCHEDULE", nextId, division, region, controlling, "B" + nextId, nature, desc, dueDate ?? yesterday, remarks, dataSource, status);
             return nextId++;
         }
 

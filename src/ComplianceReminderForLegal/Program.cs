@@ -222,7 +222,7 @@ namespace ComplianceReminderForLegal
                 string tableRows = "";
 
                 string mailCC = string.Empty;
-                string compliFrom = string.Empty;
+                string mailTo = string.Empty;
 
                 int iCnt = 0;
 
@@ -359,9 +359,8 @@ namespace ComplianceReminderForLegal
                                 </body>
                             </html>";
 
-                            // The branch's legal address goes into the To position of
-                            // mailReminder, even though the variable is named compliFrom.
-                            compliFrom = ds.Tables[0].Rows[i]["LEGAL_EMAIL"].ToString();
+                            // The branch's legal address is the mail's To.
+                            mailTo = ds.Tables[0].Rows[i]["LEGAL_EMAIL"].ToString();
                             // Each head address is followed by a comma only when it is non-empty,
                             // so the fixed list appended next never starts with a stray separator.
                             // For example, CH "a@x" with an empty RH gives "a@x," and then the
@@ -371,7 +370,7 @@ namespace ComplianceReminderForLegal
 
                             // The sender display name and BCC list are the same for every branch.
                             // Only To and CC vary per row of ds.
-                            mailReminder("Compliance Reminder <donotreply@corp.example>", compliFrom, mailCC, "a.smith@corp.example,dev.user2@freight.example,dev.user1@freight.example", "Legal Pending Compliance Reminder", mailBody);
+                            mailReminder("Compliance Reminder <donotreply@corp.example>", mailTo, mailCC, "a.smith@corp.example,dev.user2@freight.example,dev.user1@freight.example", "Legal Pending Compliance Reminder", mailBody);
                         }
                     }
                 }

@@ -116,8 +116,7 @@ public class operation
         }
 
         cmd = new OracleCommand(sqlst, this.con);
-        OracleDataReader DREAD = cmd.ExecuteReader();
-        return DREAD;
+        return cmd.ExecuteReader();
 
     }
 
